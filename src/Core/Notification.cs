@@ -33,8 +33,8 @@ namespace Ralverio.Core
                 // A Type other than "order" or "bill" (including "waiter" or null) falls through
                 // to these message checks, and anything that matches none of them counts as
                 // Waiter.
-                if (m.IndexOf("🛒") >= 0) return NotifyKind.Order;
-                if (m.IndexOf("💰") >= 0 || m.IndexOf("Bill", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (m.IndexOf("🛒", StringComparison.Ordinal) >= 0) return NotifyKind.Order;
+                if (m.IndexOf("💰", StringComparison.Ordinal) >= 0 || m.IndexOf("Bill", StringComparison.OrdinalIgnoreCase) >= 0)
                     return NotifyKind.Bill;
                 return NotifyKind.Waiter;
             }
