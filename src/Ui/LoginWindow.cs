@@ -131,7 +131,7 @@ namespace Ralverio.Ui
                 string failure = null;
                 try
                 {
-                    var api = new ApiClient("https://service.example");
+                    var api = new ApiClient(Endpoints.ApiBaseUrl);
                     api.Login(phone, password, Environment.MachineName, _settings);
                     // Settings are saved only after Login returns without throwing; a failed login
                     // leaves the stored settings unsaved.
