@@ -77,7 +77,9 @@ namespace Ralverio.Core
         /// <summary>Advance the order's status on the server.</summary>
         public void Advance(long orderId)
         {
-            _api.UpdateOrderStatus(_settings.Token, orderId, "advance", null);
+            // A pending order starts preparing; a preparing one is served.
+            string action = Load(orderId).IsPending ? "preparing" : "serve";
+            _api.UpdateOrderStatus(_settings.Token, orderId, action, null);
         }
         public void Cancel(long orderId, string reason)
         {
