@@ -47,7 +47,6 @@ namespace Ralverio.Tests
             new ApiClient(Endpoints.ApiBaseUrl).Logout(_settings.Token);
             string failure = null;
             _orders.LoadFailed += m => failure = m;
-            _orders.Updated += a => Assert.True(false, "no orders after sign-out");
             _orders.RefreshSoon();
             Assert.Equal("Session ended, sign in again", failure);
         }

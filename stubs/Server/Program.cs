@@ -280,9 +280,7 @@ IResult WithOrder(HttpRequest r, long id, Func<OrderRecord, IResult> then) => Au
 IResult WithItem(HttpRequest r, long id, long itemId, Func<OrderRecord, Line, IResult> then) => WithOrder(r, id, o =>
 {
     var line = o.Lines.FirstOrDefault(l => l.Id == itemId);
-    if (line == null) return Error(404, "not_found", "Item " + itemId + " not found");
-    if (o.Status is not ("pending" or "preparing")) return Error(422, "order_closed", "The order is " + o.Status);
-    return then(o, line);
+    return line == null ? Error(404, "not_found", "Item " + itemId + " not found") : then(o, line);
 });
 
 Dictionary<string, object> Session(Account a) => new()
