@@ -307,11 +307,7 @@ static double LineTotal(Line l) => Money(l.Quantity * (l.UnitPrice + l.Extras.Su
 object ToJson(OrderRecord o)
 {
     var t = Totals(o);
-    var labels = new Dictionary<string, (string, string)>
-    {
-        ["pending"] = ("جديد", "#3B82F6"), ["preparing"] = ("قيد التحضير", "#F59E0B"), ["ready"] = ("جاهز", "#8B5CF6"),
-        ["served"] = ("تم التسليم", "#22C55E"), ["cancelled"] = ("ملغي", "#DC2626")
-    };
+    var labels = OrderRecord.Labels;
     return new
     {
         id = o.Id,
@@ -442,6 +438,11 @@ class ItemInput { public long MenuId; public int Quantity; public string Variant
 
 class OrderRecord
 {
+    public static readonly Dictionary<string, (string, string)> Labels = new()
+    {
+        ["pending"] = ("جديد", "#3B82F6"), ["preparing"] = ("قيد التحضير", "#F59E0B"), ["ready"] = ("جاهز", "#8B5CF6"),
+        ["served"] = ("تم التسليم", "#22C55E"), ["cancelled"] = ("ملغي", "#DC2626")
+    };
     public long Id;
     public string Table, Status, CustomerName, CustomerNotes, CancelReason;
     public DateTime CreatedAt;
