@@ -37,7 +37,7 @@ namespace Ralverio.Tests
             var n = Next();
             Assert.Equal(seq, n.Seq);
             Assert.Equal(NotifyKind.Waiter, n.Kind);
-            Assert.Equal("🛎 " + Strings.CallWaiter + " - " + Strings.Table + " Table 4", n.Display);
+            Assert.Equal("🛎 " + Strings.CallWaiter + " - " + Strings.Table + " 4", n.Display);
             Assert.False(n.IsReplay);
             StandIn.WaitFor(() => Settings.Load().LastSeq == seq);
             rt.Stop();

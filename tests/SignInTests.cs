@@ -46,6 +46,14 @@ namespace Ralverio.Tests
         }
 
         [Fact]
+        public void AnUnreachableServerIsANetworkError()
+        {
+            var ex = Assert.Throws<ApiException>(() => new ApiClient("https://localhost:1").Login(StandIn.CashierPhone, StandIn.CashierPassword, "tests", Settings.Load()));
+            Assert.Equal("network", ex.Code);
+            Assert.Equal(Strings.NoConnection, ex.Message);
+        }
+
+        [Fact]
         public void FiveFailedTriesThrottleThePhone()
         {
             string phone = "019" + new Random().Next(10000000, 99999999);

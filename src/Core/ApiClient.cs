@@ -191,21 +191,21 @@ namespace Ralverio.Core
             if (!string.IsNullOrEmpty(token))
                 req.Headers["Authorization"] = "Bearer " + token;
 
-            // A null body means no content is written; Logout passes "" so its POST still carries
-            // an empty form body with Content-Length 0.
-            if (body != null)
-            {
-                req.ContentType = "application/x-www-form-urlencoded";
-                byte[] data = Encoding.UTF8.GetBytes(body);
-                req.ContentLength = data.Length;
-                // Writing the body opens the connection, so network errors can surface here as
-                // WebException outside the try below and reach the caller unwrapped.
-                using (var stream = req.GetRequestStream())
-                    stream.Write(data, 0, data.Length);
-            }
-
             try
             {
+                // A null body means no content is written; Logout passes "" so its POST still
+                // carries an empty form body with Content-Length 0.
+                if (body != null)
+                {
+                    req.ContentType = "application/x-www-form-urlencoded";
+                    byte[] data = Encoding.UTF8.GetBytes(body);
+                    req.ContentLength = data.Length;
+                    // Writing the body opens the connection, so network errors can surface here
+                    // too; the catch below reports them like any other.
+                    using (var stream = req.GetRequestStream())
+                        stream.Write(data, 0, data.Length);
+                }
+
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 {
@@ -260,7 +260,7 @@ namespace Ralverio.Core
             if (status >= 500) return new ApiException("server", "الخادم لا يستجيب حاليًا — حاول بعد قليل");
 
             // The fallback code is "http_" plus the status, e.g. "http_404".
-            return new ApiException(code ?? ("http_" + status), message ?? "بيانات الدخول غير صحيحة");
+            return new ApiException(code ?? ("http_" + status), message ?? ("تعذّر إتمام العملية (" + status + ")"));
         }
 
         private static Dictionary<string, object> Parse(string json)

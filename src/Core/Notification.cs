@@ -63,10 +63,10 @@ namespace Ralverio.Core
             {
                 string m = (Message ?? "").Trim();
                 System.Text.RegularExpressions.Match call = System.Text.RegularExpressions.Regex.Match(
-                    m, @"^Call\s*🛎?\s*-\s*(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    m, @"^Call\s*🛎?\s*-\s*(?:Table\s+)?(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 if (call.Success) return "🛎 " + Strings.CallWaiter + " - " + Strings.Table + " " + call.Groups[1].Value.Trim();
                 System.Text.RegularExpressions.Match bill = System.Text.RegularExpressions.Regex.Match(
-                    m, @"^Bill\s*💰?\s*-\s*(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    m, @"^Bill\s*💰?\s*-\s*(?:Table\s+)?(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 if (bill.Success) return "💰 " + Strings.RequestBill + " - " + Strings.Table + " " + bill.Groups[1].Value.Trim();
                 // Messages in neither form are shown unchanged.
                 return m;

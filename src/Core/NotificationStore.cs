@@ -34,8 +34,7 @@ namespace Ralverio.Core
                 // Newest first.
                 _items.Insert(0, n);
             }
-            // Called outside the lock; Save takes the lock only while serializing and writes the
-            // file after releasing it.
+            // Called outside the lock; Save takes it again to serialize and write the file.
             Save();
         }
         public void Dismiss(long seq)
@@ -82,8 +81,11 @@ namespace Ralverio.Core
             {
                 Directory.CreateDirectory(Settings.Dir);
                 string json;
-                lock (_gate) json = new JavaScriptSerializer().Serialize(_items);
-                File.WriteAllText(FilePath, json, Encoding.UTF8);
+                lock (_gate)
+                {
+                    json = new JavaScriptSerializer().Serialize(_items);
+                    File.WriteAllText(FilePath, json, Encoding.UTF8);
+                }
             }
             catch (Exception ex) { Log.Warn("Could not persist notifications: " + ex.Message); }
         }

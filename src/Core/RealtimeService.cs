@@ -118,8 +118,11 @@ namespace Ralverio.Core
                 // The event is reset just before waiting, so a Set that arrived during the
                 // connection attempt does not cut the wait short.
                 _wake.Reset();
-                _wake.WaitOne(wait);
+                // A Stop that came before the reset is seen here instead.
+                if (!_stopped) _wake.WaitOne(wait);
             }
+            // A socket that Connect opened after a Stop is closed here.
+            CloseSocket();
             SetState(ConnState.Disconnected, "stopped");
         }
 
