@@ -80,10 +80,9 @@ namespace Ralverio.Core
             try
             {
                 Directory.CreateDirectory(Settings.Dir);
-                string json;
                 lock (_gate)
                 {
-                    json = new JavaScriptSerializer().Serialize(_items);
+                    string json = new JavaScriptSerializer().Serialize(_items);
                     File.WriteAllText(FilePath, json, Encoding.UTF8);
                 }
             }
