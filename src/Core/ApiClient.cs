@@ -218,7 +218,7 @@ namespace Ralverio.Core
                 // No response object means the request never got an HTTP reply (DNS, refused,
                 // timeout), reported as a network error.
                 if (resp == null)
-                    throw new ApiException("network", "تعذّر الاتصال بالخادم — تحقق من الإنترنت");
+                    throw new ApiException("network", Strings.NoConnection);
 
                 string payload = "";
                 try
@@ -249,13 +249,12 @@ namespace Ralverio.Core
 
             // Server error codes are checked before the HTTP status so these specific messages win
             // over the generic 401 text.
-            if (code == "banned")     return new ApiException(code, "تم إيقاف هذا الحساب");
-            if (code == "no_company") return new ApiException(code, "هذا الحساب غير مرتبط بأي مكان");
+            if (code == "banned")     return new ApiException(code, Strings.AccountBanned);
+            if (code == "no_company") return new ApiException(code, Strings.NoCompany);
             if (code == "not_cashier")
-                return new ApiException(code,
-                    "هذا البرنامج لحسابات الكاشير فقط.\nاستخدم حساب الكاشير الذي أنشأته من لوحة التحكم.");
+                return new ApiException(code, Strings.CashierOnly);
 
-            if (status == 401) return new ApiException("unauthorized", message ?? "بيانات الدخول غير صحيحة");
+            if (status == 401) return new ApiException("unauthorized", message ?? Strings.LoginFailed);
             if (status == 429) return new ApiException("throttled", "محاولات كثيرة — انتظر دقيقة ثم أعد المحاولة");
             if (status >= 500) return new ApiException("server", "الخادم لا يستجيب حاليًا — حاول بعد قليل");
 

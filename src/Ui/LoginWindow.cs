@@ -28,7 +28,7 @@ namespace Ralverio.Ui
         public LoginWindow(Settings settings)
         {
             _settings = settings;
-            Title = "الويتر";
+            Title = Strings.AppName;
             Width = 400; Height = 470;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             ResizeMode = ResizeMode.NoResize;
@@ -47,7 +47,7 @@ namespace Ralverio.Ui
             icon.HorizontalAlignment = HorizontalAlignment.Center;
             panel.Children.Add(icon);
 
-            var title = Theme.Label("الويتر", 22, Theme.Text, FontWeights.Bold);
+            var title = Theme.Label(Strings.AppName, 22, Theme.Text, FontWeights.Bold);
             title.HorizontalAlignment = HorizontalAlignment.Center;
             title.Margin = new Thickness(0, 4, 0, 2);
             panel.Children.Add(title);
@@ -57,7 +57,7 @@ namespace Ralverio.Ui
             sub.Margin = new Thickness(0, 0, 0, 22);
             panel.Children.Add(sub);
 
-            panel.Children.Add(FieldLabel("رقم الموبايل"));
+            panel.Children.Add(FieldLabel(Strings.Phone));
             _phone = new TextBox();
             StyleInput(_phone);
             _phone.CaretBrush = Theme.Text;
@@ -67,7 +67,7 @@ namespace Ralverio.Ui
             _phone.KeyDown += OnEnter;
             panel.Children.Add(Wrap(_phone));
 
-            panel.Children.Add(FieldLabel("كلمة المرور"));
+            panel.Children.Add(FieldLabel(Strings.Password));
             _password = new PasswordBox();
             StyleInput(_password);
             _password.KeyDown += OnEnter;
@@ -78,14 +78,14 @@ namespace Ralverio.Ui
             _error.Visibility = Visibility.Collapsed;
             panel.Children.Add(_error);
 
-            _submit = Theme.Btn("تسجيل الدخول", Theme.Accent, Brushes.White, 15);
+            _submit = Theme.Btn(Strings.SignIn, Theme.Accent, Brushes.White, 15);
             _submit.Margin = new Thickness(0, 18, 0, 0);
             _submit.Padding = new Thickness(0, 11, 0, 11);
             _submit.Click += delegate { Submit(); };
             panel.Children.Add(_submit);
 
             var forgot = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 16, 0, 0) };
-            var link = new Hyperlink(new Run("نسيت كلمة المرور؟"))
+            var link = new Hyperlink(new Run(Strings.ForgotPassword))
             {
                 Foreground = Theme.Accent,
                 FontSize = 12,
@@ -114,7 +114,7 @@ namespace Ralverio.Ui
             string password = _password.Password;
             if (phone.Length == 0 || password.Length == 0)
             {
-                ShowError("أدخل رقم الموبايل وكلمة المرور");
+                ShowError(Strings.PhoneRequired);
                 return;
             }
 
@@ -142,7 +142,7 @@ namespace Ralverio.Ui
                 catch (Exception ex)
                 {
                     Log.Error("Login failed", ex);
-                    failure = "تعذّر الاتصال بالخادم — تحقق من الإنترنت";
+                    failure = Strings.NoConnection;
                 }
                 // Control changes go back through the Dispatcher because this delegate runs on a
                 // pool thread, not the UI thread.
@@ -172,7 +172,7 @@ namespace Ralverio.Ui
         private void SetBusy(bool busy)
         {
             _busy = busy;
-            _submit.Content = busy ? "جارٍ الدخول…" : "تسجيل الدخول";
+            _submit.Content = busy ? Strings.SigningIn : Strings.SignIn;
             _submit.IsEnabled = !busy;
             _phone.IsEnabled = !busy;
             _password.IsEnabled = !busy;

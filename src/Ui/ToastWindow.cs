@@ -92,7 +92,7 @@ namespace Ralverio.Ui {
       // text
       var text = new StackPanel { Margin = new Thickness(8, 16, 8, 16), VerticalAlignment = VerticalAlignment.Center };
       text.Children.Add(Theme.Label(_n.Display, 17, Theme.Text, FontWeights.Bold));
-      _elapsed = Theme.Label("منتظر 00:00", 12, Theme.TextDim);
+      _elapsed = Theme.Label(Strings.Waiting + " 00:00", 12, Theme.TextDim);
       _elapsed.Margin = new Thickness(0, 4, 0, 0);
       text.Children.Add(_elapsed);
       Grid.SetColumn(text, 2);
@@ -139,7 +139,7 @@ namespace Ralverio.Ui {
       // live elapsed timer
       _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
       _timer.Tick += delegate {
-        _elapsed.Text = "منتظر " + _n.Elapsed;
+        _elapsed.Text = Strings.Waiting + " " + _n.Elapsed;
       };
       _timer.Start();
     }
