@@ -264,8 +264,7 @@ namespace Ralverio.Core
 
         private static Dictionary<string, object> Parse(string json)
         {
-            var ser = new JavaScriptSerializer();
-            return ser.Deserialize<Dictionary<string, object>>(json);
+            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
         }
 
         private static Dictionary<string, object> Obj(Dictionary<string, object> d, string key)

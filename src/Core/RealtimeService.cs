@@ -109,7 +109,7 @@ namespace Ralverio.Core
                 // The delay doubles per attempt from 1 s and is capped at 2^5 seconds, then at 30
                 // s: 1, 2, 4, 8, 16, 30, 30…
                 int delay = (int)Math.Min(1000L * (long)Math.Pow(2, Math.Min(_attempt - 1, 5)), MaxBackoffMs);
-                int jitter = (int)(new Random().Next(delay / 2 + 1));
+                int jitter = new Random().Next(delay / 2 + 1);
                 // The wait is spread over half to the full delay, e.g. with a 16 s delay it falls
                 // between 8 s and 16 s.
                 int wait = delay / 2 + jitter;
@@ -186,8 +186,7 @@ namespace Ralverio.Core
             Dictionary<string, object> m;
             try
             {
-                var ser = new JavaScriptSerializer();
-                m = ser.Deserialize<Dictionary<string, object>>(json);
+                m = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
             }
             catch { return; }
             if (m == null) return;

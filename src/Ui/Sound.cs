@@ -77,7 +77,6 @@ namespace Ralverio.Ui
             {
                 Log.Warn("Ringtone files not found — falling back to the built-in chime");
                 _fallback = new SoundPlayer(new MemoryStream(BuildChime())); // the rising G5 → C6 chime as a .wav
-                _waiterPlayer = null;
             }
         }
 

@@ -118,7 +118,7 @@ namespace Ralverio.Ui {
       outer.Children.Add(card);
 
       _slide = new Media.TranslateTransform(0, 0);
-      (outer as FrameworkElement).RenderTransform = _slide;
+      outer.RenderTransform = _slide;
 
       return outer;
     }
