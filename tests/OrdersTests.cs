@@ -18,11 +18,6 @@ namespace Ralverio.Tests
             _orders = new OrdersService(_settings);
         }
 
-        static Order OrderOf(Dictionary<string, object> result)
-        {
-            return Order.From((Dictionary<string, object>)result["order"]);
-        }
-
         [Fact]
         public void PollRaisesUpdatedWithTheNewOrderAndTodaysStats()
         {
@@ -112,7 +107,7 @@ namespace Ralverio.Tests
         {
             var placed = StandIn.PlaceOrder("15", StandIn.Item(2, 1, "Fried Onion"));
             long line = placed.Items[0].Id;
-            var o = OrderOf(_orders.ChangeQuantity(placed.Id, line, 3));
+            var o = StandIn.OrderOf(_orders.ChangeQuantity(placed.Id, line, 3));
 
             Assert.Equal(3, o.Items[0].Quantity);
             Assert.Equal(195, o.Items[0].LineTotal);
@@ -128,7 +123,7 @@ namespace Ralverio.Tests
         public void DeleteItemRemovesTheLine()
         {
             var placed = StandIn.PlaceOrder("16", StandIn.Item(1, 1), StandIn.Item(4, 2));
-            var o = OrderOf(_orders.DeleteItem(placed.Id, placed.Items[0].Id));
+            var o = StandIn.OrderOf(_orders.DeleteItem(placed.Id, placed.Items[0].Id));
 
             Assert.Equal("Mango Juice", o.Items.Single().Name);
             Assert.Equal(80, o.Subtotal);

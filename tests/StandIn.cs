@@ -34,7 +34,12 @@ namespace Ralverio.Tests
 
         public static Order PlaceOrder(string table, params object[] items)
         {
-            var result = Send("POST", "/api/customer/orders", new { table, customer_name = "Test", items }, null);
+            return OrderOf(Send("POST", "/api/customer/orders", new { table, customer_name = "Test", items }, null));
+        }
+
+        /// <summary>The order in a reply of the stand-in's order endpoints.</summary>
+        public static Order OrderOf(Dictionary<string, object> result)
+        {
             return Order.From((Dictionary<string, object>)result["order"]);
         }
 
